@@ -742,6 +742,7 @@ namespace llcasm
             // The output file is named after the input file without its extension, followed by
             // "o.asm", in the current directory. It is written with code page 1253, and any
             // existing file is overwritten.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             writer = new StreamWriter(Path.GetFileNameWithoutExtension(fname) + "o.asm", false, Encoding.GetEncoding(1253));
             writer.WriteLine("ORG 0");
             writer.WriteLine("_XY EQU $4868");

@@ -130,7 +130,7 @@ namespace llcasm
 
                 ld = new LccAssembler();
 
-                ld.text = intext.Split(new[] { "\r\n" }, StringSplitOptions.None);
+                ld.text = intext.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
                 LccAssembler.inclib = hlib;
                 ld.prepare_ilist();

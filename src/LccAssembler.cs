@@ -217,18 +217,12 @@ namespace llcasm
 
                 case "SUBI4":
                 case "SUBU4":
+                case "SUBP4":
                     // The top of the stack is the right operand, so it goes to A1 and the left
                     // operand to A2. A2 - A1 then keeps C operand order for this non-commutative
                     // operation.
                     writer.WriteLine(" POP A1");
                     writer.WriteLine(" POP A2");
-                    writer.WriteLine(" SUB.D A2,A1");
-                    writer.WriteLine(" PUSH A2");
-                    break;
-
-                case "SUBP4":
-                    writer.WriteLine(" POP A2");
-                    writer.WriteLine(" POP A1");
                     writer.WriteLine(" SUB.D A2,A1");
                     writer.WriteLine(" PUSH A2");
                     break;

@@ -177,6 +177,14 @@ namespace llcasm.Tests
         }
 
         [Fact]
+        public void SubtractionsKeepOperandOrder()
+        {
+            var (_, asm) = Run("ADDRGP4 buf\nCNSTI4 4\nSUBP4\nCNSTI4 1\nSUBI4\n");
+            Has(asm, " GADR A1,_buf", " PUSH A1", " PUSH $00000004", " POP A1", " POP A2", " SUB.D A2,A1", " PUSH A2",
+                " PUSH $00000001", " POP A1", " POP A2", " SUB.D A2,A1", " PUSH A2");
+        }
+
+        [Fact]
         public void UnknownInstructionIsReported()
         {
             var (output, asm) = Run("ARGB 8\nCNSTI4 1\n");

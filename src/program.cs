@@ -30,7 +30,7 @@ namespace llcasm
 
             // A nested PUSH is resolved first; if it finds no POP, the inner PUSH line is queued
             // so it is still written.
-            if (intext[LineIndex + 1].Length > 4) if (intext[LineIndex + 1].Substring(0, 4) == "PUSH")
+            if (LineIndex + 1 < intext.Length && intext[LineIndex + 1].Length > 4) if (intext[LineIndex + 1].Substring(0, 4) == "PUSH")
                 {
                     LineIndex++;
                     int sx = LineIndex;
@@ -43,9 +43,8 @@ namespace llcasm
                     }
                 }
 
-            // Reads the line after the current one, so callers must keep LineIndex below the last
-            // index.
-            if (intext[LineIndex + 1].Length > 4)
+            // Reads the line after the current one, if there is one.
+            if (LineIndex + 1 < intext.Length && intext[LineIndex + 1].Length > 4)
             {
                 if (intext[LineIndex + 1].Substring(0, 3) == "POP")
                 {
@@ -203,7 +202,8 @@ namespace llcasm
                                 sw.WriteLine(Program.intext[Program.LineIndex]);
                             }
                         }
-                        sw.WriteLine(Program.intext[Program.intext.Length - 1]);
+                        // The last line is left when a PUSH/POP fold has already consumed it.
+                        if (Program.LineIndex < Program.intext.Length) sw.WriteLine(Program.intext[Program.intext.Length - 1]);
 
                     }
                     sw.Close();

@@ -12,7 +12,7 @@ namespace llcasm
     /// </summary>
     class Program
     {
-        public static int cnt = 0, TypeTwoHits = 0; // optimizer
+        public static int TypeOneHits = 0, TypeTwoHits = 0; // optimizer
 
         public static Stack<string> PendingLines = new Stack<string>();
 
@@ -75,7 +75,7 @@ namespace llcasm
                     if (res != String.Empty) PendingLines.Push(res);
 
                     LineIndex++;
-                    cnt++;
+                    TypeOneHits++;
 
                     return true;
                 }
@@ -210,7 +210,7 @@ namespace llcasm
 
 
 
-                    Console.WriteLine("Optimizer Done, " + cnt + " type I Hits, " + TypeTwoHits + " type II Hits");
+                    Console.WriteLine("Optimizer Done, " + TypeOneHits + " type I Hits, " + TypeTwoHits + " type II Hits");
                 }
             }
             else

@@ -21,10 +21,10 @@ namespace llcasm
         public static int LineIndex; // optimizer
 
         /// <summary>
-        /// Called with LineIndex on a PUSH and sa as its operand; returns true when the PUSH was
+        /// Called with LineIndex on a PUSH and that PUSH's operand; returns true when the PUSH was
         /// consumed by a following POP, leaving LineIndex on that POP.
         /// </summary>
-        private static bool ropt(string sa)
+        private static bool ropt(string operand)
         {
             string res;
 
@@ -50,9 +50,9 @@ namespace llcasm
                 {
                     // An operand holding '$' with eight hex digits after it and a value under 16
                     // becomes MOVI; e.g. "$0000000A" is 10.
-                    if (sa.IndexOf('$') != -1 && (Convert.ToUInt32(sa.Substring(sa.IndexOf('$') + 1, 8), 16) < 16))
+                    if (operand.IndexOf('$') != -1 && (Convert.ToUInt32(operand.Substring(operand.IndexOf('$') + 1, 8), 16) < 16))
                     {
-                        res = "  MOVI " + intext[LineIndex + 1].Substring(3).Trim() + "," + sa.Trim();
+                        res = "  MOVI " + intext[LineIndex + 1].Substring(3).Trim() + "," + operand.Trim();
 
 
                     }
@@ -60,13 +60,13 @@ namespace llcasm
                     {
                         // Pushing and popping the same operand is a no-op, so nothing is emitted
                         // and it counts as a type II hit.
-                        if (intext[LineIndex + 1].Substring(3).Trim() == sa.Trim())
+                        if (intext[LineIndex + 1].Substring(3).Trim() == operand.Trim())
                         {
                             TypeTwoHits++;
                             res = String.Empty;
                         }
                         else
-                            res = "  MOV.D " + intext[LineIndex + 1].Substring(3).Trim() + "," + sa.Trim();
+                            res = "  MOV.D " + intext[LineIndex + 1].Substring(3).Trim() + "," + operand.Trim();
                     }
 
 
